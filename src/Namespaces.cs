@@ -1,0 +1,7 @@
+namespace ZENMETRA.Services.Agent
+{
+    public class Namespaces
+    {
+        public const string Agent = "http://www.vendor.example/ZENMETRA/Services/Agent/";
+    }
+}
