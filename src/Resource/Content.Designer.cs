@@ -249,6 +249,15 @@ namespace ZENMETRA.Services.Agent.Resource {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to ZENMETRA - Process with PID {0} is not running..
+        /// </summary>
+        internal static string ProcessWithIDNotFound {
+            get {
+                return ResourceManager.GetString("ProcessWithIDNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to ZENMETRA - WinSvcActivator Successfully Started...
         /// </summary>
         internal static string StartedWinSvcActivator {

@@ -1,7 +1,5 @@
 using ZENMETRA.Common;
 using ZENMETRA.Common.Types.Patterns;
-using ZENMETRA.Common.Utils.Collection;
-using ZENMETRA.Common.Utils.Collection.Extensions;
 using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Common.Utils.Serialization;
