@@ -116,7 +116,7 @@ namespace ZENMETRA.Services.Agent.Service
             if (!IsStarted()) return;
             try
             {
-
+                agentService.Dispose();
             }
             finally
             {
