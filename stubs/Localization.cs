@@ -1,5 +1,6 @@
 // Stands in for the maker's framework (localization): only the members the agent calls.
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -63,6 +64,7 @@ namespace ZENMETRA.Common.Localization.ResourcePool
     public static class NLanguageResourcePoolManager
     {
         private static readonly Regex placeholder = new Regex(@"\{(\d+)");
+        private static readonly ConcurrentDictionary<Type, ResourceManager> managers = new ConcurrentDictionary<Type, ResourceManager>();
 
         public static INLanguageResourcePoolProvider Provider { get; private set; }
 
@@ -85,7 +87,8 @@ namespace ZENMETRA.Common.Localization.ResourcePool
                 var name = value.ToString();
                 var text = resource == null
                     ? null
-                    : new ResourceManager(resource.BaseName, resource.ResourceType.Assembly).GetString(name, CultureInfo.CurrentUICulture);
+                    : managers.GetOrAdd(type, t => new ResourceManager(resource.BaseName, resource.ResourceType.Assembly))
+                        .GetString(name, CultureInfo.CurrentUICulture);
                 text = text ?? name;
 
                 args = args ?? new object[0];
