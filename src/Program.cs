@@ -29,17 +29,17 @@ namespace ZENMETRA.Services.Agent
             {
                 // An unrecognized first argument matches no branch, and the process exits without
                 // doing anything.
-                if (args[0].Trim().ToLower() == "/i")
+                if (args[0].Trim().ToLowerInvariant() == "/i")
                 {
-                    // The installer is given this assembly's own path. Any exception is caught and
-                    // not reported, so the exit looks the same whether or not it succeeded.
+                    // The installer is given this assembly's own path. A failure is reported and
+                    // ends the process with exit code 1.
                     try { ManagedInstallerClass.InstallHelper(new[] { "/i", Assembly.GetExecutingAssembly().Location }); }
-                    catch { }
+                    catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
                 }
-                else if (args[0].Trim().ToLower() == "/u")
+                else if (args[0].Trim().ToLowerInvariant() == "/u")
                 {
                     try { ManagedInstallerClass.InstallHelper(new[] { "/u", Assembly.GetExecutingAssembly().Location }); }
-                    catch { }
+                    catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
                 }
                 else if (args[0].Trim().ToLower() == "/console")
                 {

@@ -63,6 +63,12 @@ namespace ZENMETRA.Services.Agent.Tests
                 AssertError(client.Register(gone.Id, "WindowsDesktopApp", 30), "Error occured while adding PID to TerminationList");
                 Assert.Equal(NServiceCallStatus.OK, client.Register(watched.Id, "WindowsDesktopApp", 30).Status);
                 AssertError(client.Register(watched.Id, "WindowsDesktopApp", 30), "PID " + watched.Id + " is already registered");
+                using (var other = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+                {
+                    AssertError(client.Register(other.Id, "WindowsDesktopApp", 1), "PID " + watched.Id + " is already registered");
+                    Assert.False(other.WaitForExit(2500));
+                    other.Kill();
+                }
             }
         }
 

@@ -77,7 +77,7 @@ namespace ZENMETRA.Services.Agent.Service
         public void Dispose()
         {
             Internal_Dispose(false);
-            GC.SuppressFinalize(true);
+            GC.SuppressFinalize(this);
         }
 
         #endregion

@@ -85,9 +85,9 @@ namespace ZENMETRA.Services.Agent.Core.Termination
 
                 ProcessInfoTimer procInfo = FindRegisteredProcessByID(procReg.ProcessID);
 
-                if (procInfo.Assigned())
+                if (procInfo.Assigned() || procConnList.TryGetValue(connectionID, out procInfo))
                 {
-                    errorMsg = AgentResources.PIDIsAlreadyRegistered.Translate(true, procReg.ProcessID).Value;
+                    errorMsg = AgentResources.PIDIsAlreadyRegistered.Translate(true, procInfo.ProcReg.ProcessID).Value;
                     return false;
                 }
 
@@ -454,6 +454,11 @@ namespace ZENMETRA.Services.Agent.Core.Termination
                     {
                         Timer.Stop();
                         Timer.Dispose();
+                    }
+
+                    if (BoundProcess.Assigned())
+                    {
+                        BoundProcess.Dispose();
                     }
                 }
                 finally
