@@ -10,7 +10,7 @@ namespace ZENMETRA.Services.Agent.Settings
     /// Namespace changes the data contract, so data written under the old one no longer matches.
     /// </summary>
     [Category("Genel")]
-    [DataContract(Name = "ServiceAgentSettings", Namespace = "http://www.vendor.example/ZENMETRA/Services/Agent/")]
+    [DataContract(Name = "ServiceAgentSettings", Namespace = Namespaces.Agent)]
     [DisplayName("Servis İzleyicisi")]
     public class AgentSettings : NSettingsBase
     {

@@ -12,7 +12,7 @@ namespace ZENMETRA.Services.Agent.Types.Result
     /// parameterless constructor starts as Success with empty text.
     /// </summary>
     [Serializable]
-    [DataContract(Name = "NHealthAgentResponse", Namespace = "http://www.vendor.example/ZENMETRA/Services/Agent/")]
+    [DataContract(Name = "NHealthAgentResponse", Namespace = Namespaces.Agent)]
     public class NAgentResponse : NServiceCallResult
     {
         // <SUMMARY>
