@@ -45,7 +45,7 @@ namespace ZENMETRA.Services.Agent.Settings
                 EnableEventLog = true,
                 EnableFileLog = false,
                 EventLogSourceName = "Servis İzleyicisi",
-                TraceLevel = (NTraceLevel)(NTraceLevel.Minimal | NTraceLevel.Query)
+                TraceLevel = NTraceLevel.Minimal | NTraceLevel.Query
             };
         }
 
