@@ -38,11 +38,11 @@ namespace ZENMETRA.Services.Agent.Core.Termination
 
         private ProcessInfoTimer FindRegisteredProcessByID(int PID)
         {
-            foreach (var conf in procConnList.Keys.ToList())
+            foreach (var connectionID in procConnList.Keys.ToList())
             {
                 ProcessInfoTimer proc = null;
 
-                if (procConnList.TryGetValue(conf, out proc))
+                if (procConnList.TryGetValue(connectionID, out proc))
                 {
                     if (proc.ProcReg.ProcessID == PID)
                     {
@@ -55,15 +55,15 @@ namespace ZENMETRA.Services.Agent.Core.Termination
 
         private int? FindConnectionByPID(int PID)
         {
-            foreach (var conf in procConnList.Keys.ToList())
+            foreach (var connectionID in procConnList.Keys.ToList())
             {
                 ProcessInfoTimer proc = null;
 
-                if (procConnList.TryGetValue(conf, out proc))
+                if (procConnList.TryGetValue(connectionID, out proc))
                 {
                     if (proc.ProcReg.ProcessID == PID)
                     {
-                        return conf;
+                        return connectionID;
                     }
                 }
             }
@@ -388,11 +388,11 @@ namespace ZENMETRA.Services.Agent.Core.Termination
                 InitializeTimer(procReg);
             }
 
-            private void InitializeTimer(ProcessHeartBeatRegistration procInfo)
+            private void InitializeTimer(ProcessHeartBeatRegistration procReg)
             {
-                NTrace.Instance().Info("Timer Initialized : " + procInfo.AgentKillProcessTimeoutSecs + " Second");
-                NTrace.Instance().Info("Timer Initialized : " + TimeSpan.FromSeconds(procInfo.AgentKillProcessTimeoutSecs).TotalMilliseconds + " Milisecond");
-                Timer = new System.Timers.Timer(TimeSpan.FromSeconds(procInfo.AgentKillProcessTimeoutSecs).TotalMilliseconds);
+                NTrace.Instance().Info("Timer Initialized : " + procReg.AgentKillProcessTimeoutSecs + " Second");
+                NTrace.Instance().Info("Timer Initialized : " + TimeSpan.FromSeconds(procReg.AgentKillProcessTimeoutSecs).TotalMilliseconds + " Milisecond");
+                Timer = new System.Timers.Timer(TimeSpan.FromSeconds(procReg.AgentKillProcessTimeoutSecs).TotalMilliseconds);
                 Timer.AutoReset = true;
                 Timer.Enabled = false;
                 Timer.Elapsed += Timer_Elapsed;
