@@ -6,16 +6,14 @@ namespace ZENMETRA.Services.Agent.Resource
 {
     /// <summary>
     /// Member names match the property and key names of the Content resource table. Renaming a
-    /// member means renaming the resx entry too.
+    /// member means renaming the resx entry too. Values are implicit, starting at 0 in declaration
+    /// order. Inserting a member in the middle shifts every later value; appending at the end keeps
+    /// them.
     /// </summary>
     [NProjectInitials("Agent", typeof(AgentResources))]
     [NLanguageResource("ZENMETRA.Services.Agent.Resource.Content", typeof(Content))]
     public enum AgentResources
     {
-        /// <summary>
-        /// Values are implicit, starting at 0 in declaration order. Inserting a member in the
-        /// middle shifts every later value; appending at the end keeps them.
-        /// </summary>
         DataTypeNotSupported,
 
         StartingWASActivator,
